@@ -282,7 +282,7 @@ namespace Lib.Tasks {
                 }
 
                 SetStatus(TaskStatus.Started);
-                OnStarted(new StartedEventArgs(_isFirstStarting));
+                OnStarted(new StartedEventArgs(args.IsFirstStaring));
                 return true;
             }
         }

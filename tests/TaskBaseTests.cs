@@ -68,6 +68,21 @@ namespace Lib.Tasks.Tests {
         }
 
         [Fact]
+        public async Task Started_ReportsFirstStartOnlyOnce() {
+            var task = new TaskBase();
+            var firstStarts = new List<bool>();
+            task.Started += (s, e) => firstStarts.Add(e.IsFirstStaring);
+
+            await task.PrepareToStartAsync();
+            await task.StartAsync();
+            await task.PauseAsync();
+            await task.PrepareToStartAsync();
+            await task.StartAsync();
+
+            Assert.Equal(new[] { true, false }, firstStarts);
+        }
+
+        [Fact]
         public async Task ForbiddenMoves_ReturnFalse_AndPauseIsAllowedWhenPrepared() {
             var task = new TaskBase();
             Assert.False(await task.TryStart());
