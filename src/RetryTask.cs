@@ -15,7 +15,7 @@ namespace Lib.Tasks
         /// <summary>
         /// 用于引用内部的异常, 参考RetryAsync的catch代码，log是调用者传进来的函数指针，用来输出log消息。
         /// </summary>
-        public static async Task RetryAsync(Task task, CancellationToken token,
+        public static async Task RetryAsync(Func<Task> task, CancellationToken token,
             Action<string, Exception> log,int retryCount = 2, int retryIntervalMs = 1000)
         {
             int currentRetry = 0;
@@ -24,7 +24,7 @@ namespace Lib.Tasks
             {
                 try
                 {
-                    await task;
+                    await task();
                     break;
                 }
                 catch (TaskCanceledException)
@@ -54,7 +54,11 @@ namespace Lib.Tasks
                 // Integer division: 1500 ms is logged as 1 second, and anything under 1000 ms as
                 // 0.
                 log($"{currentRetry}/{retryCount} times, wait {retryIntervalMs / 1000} seconds to retry... ",null);
-                Task.Delay(retryIntervalMs, token).Wait();
+                if (token.WaitHandle.WaitOne(retryIntervalMs))
+                {
+                    log("RetryTask, token.IsCancellationRequested, return.",null);
+                    return;
+                }
                 log($"{currentRetry}/{retryCount} times, retry",null);
             }
         }
@@ -78,7 +82,7 @@ namespace Lib.Tasks
                 catch (TaskCanceledException)
                 {
                     //通常在这儿return是不行的，需要外面可以检查到而退出外面的循环，所以不要在这儿做任何处理
-                    break;
+                    throw;
                 }
                 catch (Exception ex)
                 {
@@ -97,7 +101,11 @@ namespace Lib.Tasks
                 Interlocked.Increment(ref currentRetry);
 
                 log($"{currentRetry}/{retryCount} times, wait {retryIntervalMs / 1000} seconds to retry... ",null);
-                Task.Delay(retryIntervalMs, token).Wait();
+                if (token.WaitHandle.WaitOne(retryIntervalMs))
+                {
+                    log("token.IsCancellationRequested",null);
+                    return;
+                }
                 log($"{currentRetry}/{retryCount} times, retry",null);
             }
         }

@@ -10,25 +10,30 @@ namespace Lib.Tasks.Tests {
         [Fact]
         public async Task RetryAsync_LogsEachFailure_AndRethrowsAfterTheLastTry() {
             var failures = new List<Exception>();
-            var failing = Task.FromException(new InvalidOperationException("boom"));
+            Func<Task> failing = () => Task.FromException(new InvalidOperationException("boom"));
 
             await Assert.ThrowsAsync<InvalidOperationException>(() => RetryTask.RetryAsync(failing,
                 CancellationToken.None, (msg, ex) => { if (ex != null) failures.Add(ex); }, 2, 1));
 
             Assert.Equal(3, failures.Count);
+
+            var calls = 0;
+            await RetryTask.RetryAsync(() => ++calls == 1 ? failing() : Task.CompletedTask,
+                CancellationToken.None, (msg, ex) => { }, 2, 1);
+            Assert.Equal(2, calls);
         }
 
         [Fact]
         public async Task RetryAsync_CancelledAfterFailure_ReturnsWithoutThrowing_ButTaskCancellationThrows() {
             var messages = new List<string>();
-            var failing = Task.FromException(new InvalidOperationException("boom"));
+            Func<Task> failing = () => Task.FromException(new InvalidOperationException("boom"));
 
             await RetryTask.RetryAsync(failing, new CancellationToken(true), (msg, ex) => messages.Add(msg), 2, 1);
             Assert.Equal(2, messages.Count);
 
             var canceled = Task.FromCanceled(new CancellationToken(true));
             await Assert.ThrowsAsync<TaskCanceledException>(() =>
-                RetryTask.RetryAsync(canceled, CancellationToken.None, (msg, ex) => { }, 2, 1));
+                RetryTask.RetryAsync(() => canceled, CancellationToken.None, (msg, ex) => { }, 2, 1));
         }
 
         [Fact]
@@ -51,7 +56,7 @@ namespace Lib.Tasks.Tests {
         }
 
         [Fact]
-        public void Retry_CounterAlreadyAtLimit_RethrowsFirstFailure_AndActionStopsOnCancellation() {
+        public void Retry_CounterAlreadyAtLimit_RethrowsFirstFailure_AndActionRethrowsCancellation() {
             var calls = 0;
             var currentRetry = 2;
             Assert.Throws<TimeoutException>(() => RetryTask.Retry<int>(() => { calls++; throw new TimeoutException(); },
@@ -60,8 +65,8 @@ namespace Lib.Tasks.Tests {
 
             calls = 0;
             var actionRetry = 0;
-            RetryTask.Retry(() => { calls++; throw new TaskCanceledException(); },
-                CancellationToken.None, (msg, ex) => { }, ref actionRetry, 2, 1);
+            Assert.Throws<TaskCanceledException>(() => RetryTask.Retry(() => { calls++; throw new TaskCanceledException(); },
+                CancellationToken.None, (msg, ex) => { }, ref actionRetry, 2, 1));
             Assert.Equal(1, calls);
             Assert.Equal(0, actionRetry);
         }
