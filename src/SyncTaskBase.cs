@@ -194,12 +194,12 @@ namespace Lib.Tasks
 
                 SetStatus(TaskStatus.Pausing);
 
-                var parmas = new CmdEventArgs(state, progressCallback);
-                OnPausing(parmas);
-                if (parmas.Exception != null)
+                var e = new CmdEventArgs(state, progressCallback);
+                OnPausing(e);
+                if (e.Exception != null)
                 {
-                    SetStatus(TaskStatus.Faulted, parmas.Exception);
-                    OnFaulted(new FaultedEventArgs(parmas.Exception));
+                    SetStatus(TaskStatus.Faulted, e.Exception);
+                    OnFaulted(new FaultedEventArgs(e.Exception));
 
                     return true;
                 }
